@@ -200,6 +200,7 @@ namespace RotateWaypointsPlugin1 {
         /// </summary>
         internal static bool Save(MpHostSelection selection, out string reason) {
             reason = null;
+            string tempPath = null;
             try {
                 if(selection == null || string.IsNullOrWhiteSpace(selection.MissionPlannerDirectory)) {
                     reason = "没有可保存的 Mission Planner 路径。";
@@ -208,7 +209,7 @@ namespace RotateWaypointsPlugin1 {
                 Directory.CreateDirectory(ConfigDirectory);
                 // Writes to a uniquely named sibling first. Readers then never see a half-written
                 // config, and concurrent saves never share a temp file.
-                string tempPath = ConfigPath + ".tmp-" + Guid.NewGuid().ToString("N");
+                tempPath = ConfigPath + ".tmp-" + Guid.NewGuid().ToString("N");
                 string directory = TrimDirectorySeparator(Path.GetFullPath(selection.MissionPlannerDirectory));
                 string exePath = string.IsNullOrWhiteSpace(selection.MissionPlannerExePath)
                     ? Path.Combine(directory, "MissionPlanner.exe")
@@ -240,15 +241,22 @@ namespace RotateWaypointsPlugin1 {
                     string exePath = string.IsNullOrWhiteSpace(selection.MissionPlannerExePath)
                         ? Path.Combine(directory, "MissionPlanner.exe")
                         : Path.GetFullPath(selection.MissionPlannerExePath);
+                    string version = NormalizeVersion(selection.MissionPlannerVersion);
+                    DateTime savedUtc = DateTime.UtcNow;
                     Directory.CreateDirectory(ConfigDirectory);
                     XDocument document = new XDocument(
                         new XElement("MissionPlannerHost",
                             new XAttribute("schema", "1"),
                             new XElement("Directory", directory),
                             new XElement("ExePath", exePath),
-                            new XElement("Version", NormalizeVersion(selection.MissionPlannerVersion)),
-                            new XElement("SavedUtc", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture))));
+                            new XElement("Version", version),
+                            new XElement("SavedUtc", savedUtc.ToString("o", CultureInfo.InvariantCulture))));
                     document.Save(ConfigPath, SaveOptions.DisableFormatting);
+                    try { File.Delete(tempPath); } catch { }
+                    selection.MissionPlannerDirectory = directory;
+                    selection.MissionPlannerExePath = exePath;
+                    selection.MissionPlannerVersion = version;
+                    selection.SavedUtc = savedUtc;
                     return true;
                 } catch(Exception inner) {
                     reason = "保存版本设置失败：" + inner.Message;

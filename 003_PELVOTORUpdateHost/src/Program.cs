@@ -57,6 +57,7 @@ namespace PELVOTOR.UpdateHost
                     ThreadPool.QueueUserWorkItem(delegate
                     {
                         bool success = false;
+                        bool replaced = false;
                         string finalMessage = string.Empty;
 
                         try
@@ -69,6 +70,7 @@ namespace PELVOTOR.UpdateHost
 
                             progress.Report(58, "正在备份当前插件并原子替换…");
                             ReplaceTargetWithRollback(job);
+                            replaced = true;
 
                             progress.Report(86, "正在写入版本信息和更新回执…");
                             WriteVersionFiles(job);
@@ -85,7 +87,7 @@ namespace PELVOTOR.UpdateHost
                         catch (Exception ex)
                         {
                             Logger.Write("FATAL: " + ex);
-                            finalMessage = "更新失败：" + ex.Message + "\r\n已保留或恢复原插件文件。";
+                            finalMessage = "更新失败：" + ex.Message + (replaced ? "\r\n新插件 DLL 已安装。" : "\r\n已保留或恢复原插件文件。");
 
                             try
                             {
@@ -215,7 +217,9 @@ namespace PELVOTOR.UpdateHost
             Logger.Write("Waiting for Mission Planner to exit. pid=" + job.ParentPid.ToString(CultureInfo.InvariantCulture));
             // The host gets 90 seconds to close by itself. After that the update is aborted rather
             // than forcing the host to close.
-            if (WaitForExit(host, TimeSpan.FromSeconds(90)))
+            bool exited = WaitForExit(host, TimeSpan.FromSeconds(90));
+            host.Dispose();
+            if (exited)
             {
                 return;
             }
@@ -452,6 +456,7 @@ namespace PELVOTOR.UpdateHost
             Process host = TryGetOriginalProcess(job);
             if (host != null)
             {
+                host.Dispose();
                 Logger.Write("Original Mission Planner is still running; no fallback restart needed.");
                 return;
             }
