@@ -78,7 +78,7 @@ namespace System.Security.Cryptography
     {
         // BCRYPT_ECDSA_PUBLIC_P256_MAGIC, "ECS1" in little-endian order.
         private const int EcdsaPublicP256Magic = 0x31534345;
-        private const int KeyLength = 32;
+        internal const int KeyLength = 32;
         private static readonly X9ECParameters Curve = ECNamedCurveTable.GetByName("P-256");
         private static readonly ECDomainParameters Domain = new ECDomainParameters(Curve.Curve, Curve.G, Curve.N, Curve.H);
 
@@ -186,9 +186,9 @@ namespace System.Security.Cryptography
             ECDsaSigner signer = new ECDsaSigner();
             signer.Init(true, _key.PrivateKey);
             BigInteger[] rs = signer.GenerateSignature(digest);
-            byte[] signature = new byte[64];
-            BigIntegers.AsUnsignedByteArray(32, rs[0]).CopyTo(signature, 0);
-            BigIntegers.AsUnsignedByteArray(32, rs[1]).CopyTo(signature, 32);
+            byte[] signature = new byte[2 * CngKey.KeyLength];
+            BigIntegers.AsUnsignedByteArray(CngKey.KeyLength, rs[0]).CopyTo(signature, 0);
+            BigIntegers.AsUnsignedByteArray(CngKey.KeyLength, rs[1]).CopyTo(signature, CngKey.KeyLength);
             return signature;
         }
 
